@@ -1,0 +1,143 @@
+// Stands in for Visual Studio's project system (CPS): a configured project read from its project
+// file, with the services that BelraTor calls.
+namespace Microsoft.VisualStudio.ProjectSystem
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Collections.Immutable;
+    using System.IO;
+    using System.Linq;
+    using System.Threading.Tasks;
+    using System.Xaml;
+    using System.Xml.Linq;
+    using Microsoft.Build.Framework.XamlTypes;
+    using Microsoft.VisualStudio.ProjectSystem.Properties;
+
+    /// <summary>
+    /// A project file (MSBuild XML, with or without the MSBuild xmlns): its properties from every
+    /// PropertyGroup and its items with their metadata.
+    /// </summary>
+    public class ConfiguredProject
+    {
+        private readonly Dictionary<string, string> properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<ProjectItem> items;
+
+        public ConfiguredProject(string projectFile)
+        {
+            this.File = Path.GetFullPath(projectFile);
+            XElement root = XDocument.Load(this.File).Root;
+            foreach (XElement property in root.Elements().Where(e => e.Name.LocalName == "PropertyGroup").Elements())
+            {
+                this.properties[property.Name.LocalName] = property.Value;
+            }
+
+            this.items = root.Elements().Where(e => e.Name.LocalName == "ItemGroup").Elements().Select(e => new ProjectItem(this.File, e)).ToList();
+            this.Services = new ConfiguredProjectServices(this);
+        }
+
+        public string File { get; }
+
+        public IReadOnlyList<IProjectPropertiesContext> Items => this.items;
+
+        public ConfiguredProjectServices Services { get; }
+
+        /// <summary>
+        /// The item's metadata when an item type is given, else the project's property; null when
+        /// the project sets none.
+        /// </summary>
+        internal string GetValue(string itemType, string itemName, string name)
+        {
+            IDictionary<string, string> values = itemType == null
+                ? this.properties
+                : this.items.FirstOrDefault(i => i.ItemType == itemType && i.ItemName == itemName)?.Metadata;
+            string value = null;
+            values?.TryGetValue(name, out value);
+            return value;
+        }
+    }
+
+    public class ConfiguredProjectServices
+    {
+        internal ConfiguredProjectServices(ConfiguredProject project)
+        {
+            this.PropertyPagesCatalog = new PropertyPagesCatalogProvider(project);
+            this.AdditionalRuleDefinitions = new AdditionalRuleDefinitionsService(this.PropertyPagesCatalog);
+        }
+
+        public AdditionalRuleDefinitionsService AdditionalRuleDefinitions { get; }
+
+        public PropertyPagesCatalogProvider PropertyPagesCatalog { get; }
+    }
+
+    public class AdditionalRuleDefinitionsService
+    {
+        private readonly PropertyPagesCatalogProvider catalogProvider;
+
+        internal AdditionalRuleDefinitionsService(PropertyPagesCatalogProvider catalogProvider)
+        {
+            this.catalogProvider = catalogProvider;
+        }
+
+        /// <summary>
+        /// Puts the rule into the context's memory-only catalog, in place of any rule of the same
+        /// name.
+        /// </summary>
+        public void AddRuleDefinition(Rule rule, string context)
+        {
+            this.catalogProvider.GetOrAddMemoryOnlyCatalog(context).Add(rule);
+        }
+    }
+
+    public class PropertyPagesCatalogProvider
+    {
+        private readonly ConfiguredProject project;
+        private readonly Dictionary<string, PropertyPagesCatalog> memoryOnlyCatalogs = new Dictionary<string, PropertyPagesCatalog>();
+
+        internal PropertyPagesCatalogProvider(ConfiguredProject project)
+        {
+            this.project = project;
+        }
+
+        /// <summary>
+        /// The named catalogs, from the project's PropertyPageSchema items: each a rule file
+        /// relative to the project file, listed under each name in its Context metadata
+        /// (separated by ';', "Project" when there is none).
+        /// </summary>
+        public Task<IImmutableDictionary<string, IPropertyPagesCatalog>> GetCatalogsAsync()
+        {
+            var catalogs = new Dictionary<string, PropertyPagesCatalog>();
+            foreach (ProjectItem schema in this.project.Items.OfType<ProjectItem>().Where(i => i.ItemType == "PropertyPageSchema"))
+            {
+                string path = Path.Combine(Path.GetDirectoryName(this.project.File), schema.ItemName.Replace('\\', Path.DirectorySeparatorChar));
+                var rules = ((IProjectSchemaNode)XamlServices.Load(path)).GetSchemaObjects(typeof(Rule)).Cast<Rule>().ToList();
+                schema.Metadata.TryGetValue("Context", out string contexts);
+                foreach (string context in (string.IsNullOrEmpty(contexts) ? "Project" : contexts).Split(';').Select(c => c.Trim()).Where(c => c.Length > 0))
+                {
+                    if (!catalogs.TryGetValue(context, out PropertyPagesCatalog catalog))
+                    {
+                        catalogs[context] = catalog = new PropertyPagesCatalog(this.project);
+                    }
+
+                    rules.ForEach(catalog.Add);
+                }
+            }
+
+            return Task.FromResult<IImmutableDictionary<string, IPropertyPagesCatalog>>(catalogs.ToImmutableDictionary(c => c.Key, c => (IPropertyPagesCatalog)c.Value));
+        }
+
+        public IPropertyPagesCatalog GetMemoryOnlyCatalog(string context)
+        {
+            return this.GetOrAddMemoryOnlyCatalog(context);
+        }
+
+        internal PropertyPagesCatalog GetOrAddMemoryOnlyCatalog(string context)
+        {
+            if (!this.memoryOnlyCatalogs.TryGetValue(context, out PropertyPagesCatalog catalog))
+            {
+                this.memoryOnlyCatalogs[context] = catalog = new PropertyPagesCatalog(this.project);
+            }
+
+            return catalog;
+        }
+    }
+}
