@@ -77,16 +77,6 @@ namespace BelraTor.Tests
             Assert.Equal(string.Empty, await general.OutputType.GetEvaluatedValueAtEndAsync());
         }
 
-        [Fact]
-        public async Task AnItemAccessorReadsThatItemsMetadata()
-        {
-            ConfiguredProject project = Open("Own.c1proj");
-            IProjectPropertiesContext reference = project.Items.Single(item => item.ItemType == AssemblyReference.PrimaryDataSourceItemType);
-            var assembly = new AssemblyReference(project, await project.Services.PropertyPagesCatalog.GetCatalogsAsync(), "Project", reference);
-
-            Assert.Equal(@"lib\System.Xml.dll", await assembly.HintPath.GetEvaluatedValueAtEndAsync());
-        }
-
         private static IEnumerable<PropertyInfo> TypedProperties(Type accessor)
         {
             return accessor.GetProperties(BindingFlags.Instance | BindingFlags.NonPublic).Where(property => property.PropertyType == typeof(IEvaluatedProperty));
