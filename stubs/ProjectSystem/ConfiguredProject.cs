@@ -113,12 +113,7 @@ namespace Microsoft.VisualStudio.ProjectSystem
                 schema.Metadata.TryGetValue("Context", out string contexts);
                 foreach (string context in (string.IsNullOrEmpty(contexts) ? "Project" : contexts).Split(';').Select(c => c.Trim()).Where(c => c.Length > 0))
                 {
-                    if (!catalogs.TryGetValue(context, out PropertyPagesCatalog catalog))
-                    {
-                        catalogs[context] = catalog = new PropertyPagesCatalog(this.project);
-                    }
-
-                    rules.ForEach(catalog.Add);
+                    rules.ForEach(this.GetOrAdd(catalogs, context).Add);
                 }
             }
 
@@ -132,9 +127,14 @@ namespace Microsoft.VisualStudio.ProjectSystem
 
         internal PropertyPagesCatalog GetOrAddMemoryOnlyCatalog(string context)
         {
-            if (!this.memoryOnlyCatalogs.TryGetValue(context, out PropertyPagesCatalog catalog))
+            return this.GetOrAdd(this.memoryOnlyCatalogs, context);
+        }
+
+        private PropertyPagesCatalog GetOrAdd(Dictionary<string, PropertyPagesCatalog> catalogs, string context)
+        {
+            if (!catalogs.TryGetValue(context, out PropertyPagesCatalog catalog))
             {
-                this.memoryOnlyCatalogs[context] = catalog = new PropertyPagesCatalog(this.project);
+                catalogs[context] = catalog = new PropertyPagesCatalog(this.project);
             }
 
             return catalog;
