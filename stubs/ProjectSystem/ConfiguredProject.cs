@@ -92,18 +92,39 @@ namespace Microsoft.VisualStudio.ProjectSystem
     {
         private readonly ConfiguredProject project;
         private readonly Dictionary<string, PropertyPagesCatalog> memoryOnlyCatalogs = new Dictionary<string, PropertyPagesCatalog>();
+        private readonly Lazy<Task<IImmutableDictionary<string, IPropertyPagesCatalog>>> namedCatalogs;
 
         internal PropertyPagesCatalogProvider(ConfiguredProject project)
         {
             this.project = project;
+            this.namedCatalogs = new Lazy<Task<IImmutableDictionary<string, IPropertyPagesCatalog>>>(this.ReadNamedCatalogs);
         }
 
         /// <summary>
-        /// The named catalogs, from the project's PropertyPageSchema items: each a rule file
-        /// relative to the project file, listed under each name in its Context metadata
-        /// (separated by ';', "Project" when there is none).
+        /// The named catalogs, read from the project's rule files on the first call only, as the
+        /// project file itself is read only once.
         /// </summary>
         public Task<IImmutableDictionary<string, IPropertyPagesCatalog>> GetCatalogsAsync()
+        {
+            return this.namedCatalogs.Value;
+        }
+
+        public IPropertyPagesCatalog GetMemoryOnlyCatalog(string context)
+        {
+            return this.GetOrAddMemoryOnlyCatalog(context);
+        }
+
+        internal PropertyPagesCatalog GetOrAddMemoryOnlyCatalog(string context)
+        {
+            return this.GetOrAdd(this.memoryOnlyCatalogs, context);
+        }
+
+        /// <summary>
+        /// From the project's PropertyPageSchema items: each a rule file relative to the project
+        /// file, listed under each name in its Context metadata (separated by ';', "Project" when
+        /// there is none).
+        /// </summary>
+        private Task<IImmutableDictionary<string, IPropertyPagesCatalog>> ReadNamedCatalogs()
         {
             var catalogs = new Dictionary<string, PropertyPagesCatalog>();
             foreach (ProjectItem schema in this.project.Items.OfType<ProjectItem>().Where(i => i.ItemType == "PropertyPageSchema"))
@@ -118,16 +139,6 @@ namespace Microsoft.VisualStudio.ProjectSystem
             }
 
             return Task.FromResult<IImmutableDictionary<string, IPropertyPagesCatalog>>(catalogs.ToImmutableDictionary(c => c.Key, c => (IPropertyPagesCatalog)c.Value));
-        }
-
-        public IPropertyPagesCatalog GetMemoryOnlyCatalog(string context)
-        {
-            return this.GetOrAddMemoryOnlyCatalog(context);
-        }
-
-        internal PropertyPagesCatalog GetOrAddMemoryOnlyCatalog(string context)
-        {
-            return this.GetOrAdd(this.memoryOnlyCatalogs, context);
         }
 
         private PropertyPagesCatalog GetOrAdd(Dictionary<string, PropertyPagesCatalog> catalogs, string context)
