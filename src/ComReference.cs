@@ -127,13 +127,13 @@ namespace BelraTor
 
                 // A missing property on the primary rule is retried on the fallback. This lets a
                 // project rule that omits the property still yield its default value.
-                IEvaluatedProperty value = rule.GetProperty(GuidProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(GuidProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(GuidProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(GuidProperty);
                     }
                 }
 
@@ -151,13 +151,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(LcidProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(LcidProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(LcidProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(LcidProperty);
                     }
                 }
 
@@ -175,13 +175,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(VersionMajorProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(VersionMajorProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(VersionMajorProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(VersionMajorProperty);
                     }
                 }
 
@@ -199,13 +199,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(VersionMinorProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(VersionMinorProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(VersionMinorProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(VersionMinorProperty);
                     }
                 }
 
@@ -223,13 +223,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(IsolatedProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(IsolatedProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(IsolatedProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(IsolatedProperty);
                     }
                 }
 
@@ -247,13 +247,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(WrapperToolProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(WrapperToolProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(WrapperToolProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(WrapperToolProperty);
                     }
                 }
 

@@ -223,7 +223,7 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(ApplicationIconProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(ApplicationIconProperty);
                 // The second lookup covers a project rule that exists but does not declare this
                 // property. When rule was already the fallback, this repeats the same lookup and
                 // gets the same null.
@@ -231,7 +231,7 @@ namespace BelraTor
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(ApplicationIconProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(ApplicationIconProperty);
                 }
                 return result;
             }
@@ -250,12 +250,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(ProjectTypeGuidsProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(ProjectTypeGuidsProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(ProjectTypeGuidsProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(ProjectTypeGuidsProperty);
                 }
                 return result;
             }
@@ -274,12 +274,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(ProjectGuidProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(ProjectGuidProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(ProjectGuidProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(ProjectGuidProperty);
                 }
                 return result;
             }
@@ -298,12 +298,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(TargetFrameworkMonikerProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(TargetFrameworkMonikerProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(TargetFrameworkMonikerProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(TargetFrameworkMonikerProperty);
                 }
                 return result;
             }
@@ -322,12 +322,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(TargetFrameworkIdentifierProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(TargetFrameworkIdentifierProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(TargetFrameworkIdentifierProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(TargetFrameworkIdentifierProperty);
                 }
                 return result;
             }
@@ -346,12 +346,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(TargetFrameworkVersionProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(TargetFrameworkVersionProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(TargetFrameworkVersionProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(TargetFrameworkVersionProperty);
                 }
                 return result;
             }
@@ -370,12 +370,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(TargetFrameworkProfileProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(TargetFrameworkProfileProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(TargetFrameworkProfileProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(TargetFrameworkProfileProperty);
                 }
                 return result;
             }
@@ -394,12 +394,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(TargetPathProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(TargetPathProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(TargetPathProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(TargetPathProperty);
                 }
                 return result;
             }
@@ -418,12 +418,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(DocumentationFileProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(DocumentationFileProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(DocumentationFileProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(DocumentationFileProperty);
                 }
                 return result;
             }
@@ -442,12 +442,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(AssemblyNameProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(AssemblyNameProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(AssemblyNameProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(AssemblyNameProperty);
                 }
                 return result;
             }
@@ -466,12 +466,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(NameProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(NameProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(NameProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(NameProperty);
                 }
                 return result;
             }
@@ -490,12 +490,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(RootNamespaceProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(RootNamespaceProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(RootNamespaceProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(RootNamespaceProperty);
                 }
                 return result;
             }
@@ -514,12 +514,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(OutputNameProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(OutputNameProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(OutputNameProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(OutputNameProperty);
                 }
                 return result;
             }
@@ -538,12 +538,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(OutputPathProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(OutputPathProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(OutputPathProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(OutputPathProperty);
                 }
                 return result;
             }
@@ -562,12 +562,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(OutputTypeProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(OutputTypeProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(OutputTypeProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(OutputTypeProperty);
                 }
                 return result;
             }
@@ -609,12 +609,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(AvailablePlatformsProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(AvailablePlatformsProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(AvailablePlatformsProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(AvailablePlatformsProperty);
                 }
                 return result;
             }
@@ -633,12 +633,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(OptimizeProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(OptimizeProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(OptimizeProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(OptimizeProperty);
                 }
                 return result;
             }
@@ -657,12 +657,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(MSBuildProjectDirectoryProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(MSBuildProjectDirectoryProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(MSBuildProjectDirectoryProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(MSBuildProjectDirectoryProperty);
                 }
                 return result;
             }
@@ -681,12 +681,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(DefaultPlatformProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(DefaultPlatformProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(DefaultPlatformProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(DefaultPlatformProperty);
                 }
                 return result;
             }
@@ -705,12 +705,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(PackageActionProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(PackageActionProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(PackageActionProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(PackageActionProperty);
                 }
                 return result;
             }
@@ -729,12 +729,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(DefaultContentTypeProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(DefaultContentTypeProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(DefaultContentTypeProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(DefaultContentTypeProperty);
                 }
                 return result;
             }
@@ -753,12 +753,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(DebuggerSymbolsPathProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(DebuggerSymbolsPathProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(DebuggerSymbolsPathProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(DebuggerSymbolsPathProperty);
                 }
                 return result;
             }
@@ -777,12 +777,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(TargetPlatformWinMDLocationProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(TargetPlatformWinMDLocationProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(TargetPlatformWinMDLocationProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(TargetPlatformWinMDLocationProperty);
                 }
                 return result;
             }
@@ -801,12 +801,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(SDKReferenceDirectoryRootProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(SDKReferenceDirectoryRootProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(SDKReferenceDirectoryRootProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(SDKReferenceDirectoryRootProperty);
                 }
                 return result;
             }
@@ -825,12 +825,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(SDKReferenceRegistryRootProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(SDKReferenceRegistryRootProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(SDKReferenceRegistryRootProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(SDKReferenceRegistryRootProperty);
                 }
                 return result;
             }
@@ -849,12 +849,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(TargetPlatformIdentifierProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(TargetPlatformIdentifierProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(TargetPlatformIdentifierProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(TargetPlatformIdentifierProperty);
                 }
                 return result;
             }
@@ -873,12 +873,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(TargetPlatformVersionProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(TargetPlatformVersionProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(TargetPlatformVersionProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(TargetPlatformVersionProperty);
                 }
                 return result;
             }
@@ -897,12 +897,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(WindowsAppContainerProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(WindowsAppContainerProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(WindowsAppContainerProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(WindowsAppContainerProperty);
                 }
                 return result;
             }
@@ -921,12 +921,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(WinMDAssemblyProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(WinMDAssemblyProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(WinMDAssemblyProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(WinMDAssemblyProperty);
                 }
                 return result;
             }
@@ -945,12 +945,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(TargetRuntimeProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(TargetRuntimeProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(TargetRuntimeProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(TargetRuntimeProperty);
                 }
                 return result;
             }
@@ -987,12 +987,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(AssemblySearchPathsProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(AssemblySearchPathsProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(AssemblySearchPathsProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(AssemblySearchPathsProperty);
                 }
                 return result;
             }
@@ -1011,12 +1011,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(WinRTReferenceTabsProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(WinRTReferenceTabsProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(WinRTReferenceTabsProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(WinRTReferenceTabsProperty);
                 }
                 return result;
             }
@@ -1035,12 +1035,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(AssemblyReferenceTabsProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(AssemblyReferenceTabsProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(AssemblyReferenceTabsProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(AssemblyReferenceTabsProperty);
                 }
                 return result;
             }
@@ -1059,12 +1059,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(SuppressOutOfDateMessageOnBuildProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(SuppressOutOfDateMessageOnBuildProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(SuppressOutOfDateMessageOnBuildProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(SuppressOutOfDateMessageOnBuildProperty);
                 }
                 return result;
             }
@@ -1083,12 +1083,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(ShowAllFilesProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(ShowAllFilesProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(ShowAllFilesProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(ShowAllFilesProperty);
                 }
                 return result;
             }
@@ -1107,12 +1107,12 @@ namespace BelraTor
                 {
                     return null;
                 }
-                IEvaluatedProperty result = rule.GetProperty(AutoRefreshProperty);
+                IEvaluatedProperty result = (IEvaluatedProperty)rule.GetProperty(AutoRefreshProperty);
                 if (((result == null) 
                             && (this.GeneratedFallbackRule != null)))
                 {
                     rule = this.GeneratedFallbackRule;
-                    result = rule.GetProperty(AutoRefreshProperty);
+                    result = (IEvaluatedProperty)rule.GetProperty(AutoRefreshProperty);
                 }
                 return result;
             }

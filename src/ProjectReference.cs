@@ -126,13 +126,13 @@ namespace BelraTor
 
                 // A property the primary rule does not define is looked up in the fallback rule,
                 // which supplies the default.
-                IEvaluatedProperty value = rule.GetProperty(ReferenceOutputAssemblyProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(ReferenceOutputAssemblyProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(ReferenceOutputAssemblyProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(ReferenceOutputAssemblyProperty);
                     }
                 }
 
@@ -150,13 +150,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(PrivateProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(PrivateProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(PrivateProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(PrivateProperty);
                     }
                 }
 
@@ -174,13 +174,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(CopyLocalSatelliteAssembliesProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(CopyLocalSatelliteAssembliesProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(CopyLocalSatelliteAssembliesProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(CopyLocalSatelliteAssembliesProperty);
                     }
                 }
 
@@ -198,13 +198,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(LinkLibraryDependenciesProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(LinkLibraryDependenciesProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(LinkLibraryDependenciesProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(LinkLibraryDependenciesProperty);
                     }
                 }
 
@@ -222,13 +222,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(UseLibraryDependencyInputsProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(UseLibraryDependencyInputsProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(UseLibraryDependencyInputsProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(UseLibraryDependencyInputsProperty);
                     }
                 }
 
@@ -246,13 +246,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(ProjectProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(ProjectProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(ProjectProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(ProjectProperty);
                     }
                 }
 
@@ -270,13 +270,13 @@ namespace BelraTor
                     return null;
                 }
 
-                IEvaluatedProperty value = rule.GetProperty(ReferencedProjectIdentifierProperty);
+                IEvaluatedProperty value = (IEvaluatedProperty)rule.GetProperty(ReferencedProjectIdentifierProperty);
                 if (value == null)
                 {
                     if (this.GeneratedFallbackRule != null)
                     {
                         rule = this.GeneratedFallbackRule;
-                        value = rule.GetProperty(ReferencedProjectIdentifierProperty);
+                        value = (IEvaluatedProperty)rule.GetProperty(ReferencedProjectIdentifierProperty);
                     }
                 }
 

@@ -17,13 +17,16 @@ namespace Microsoft.VisualStudio.ProjectSystem.Properties
         /// <summary>
         /// Null when the rule declares no property of that name.
         /// </summary>
-        IEvaluatedProperty GetProperty(string propertyName);
+        IProperty GetProperty(string propertyName);
     }
 
-    public interface IEvaluatedProperty
+    public interface IProperty
     {
         string Name { get; }
+    }
 
+    public interface IEvaluatedProperty : IProperty
+    {
         Task<string> GetEvaluatedValueAtEndAsync();
     }
 

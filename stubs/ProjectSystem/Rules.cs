@@ -52,7 +52,7 @@ namespace Microsoft.VisualStudio.ProjectSystem.Properties
         /// The value is what the project sets for the bound item or the project, else the rule
         /// property's Default, else "".
         /// </summary>
-        public IEvaluatedProperty GetProperty(string propertyName)
+        public IProperty GetProperty(string propertyName)
         {
             BaseProperty property = this.rule.Properties.FirstOrDefault(p => p.Name == propertyName);
             if (property == null)
